@@ -1,0 +1,8 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
+namespace IxsaVex;
+
+/// <summary>
+/// Status values that installation steps move through.
+/// </summary>
+public enum Stage { Ready, Queued, Running, Complete, Current, Failed, Skipped, Attention, Reboot, Interrupted }
