@@ -36,7 +36,7 @@ public static class SidekickInstaller
             zip.GetEntry("Install-Sidekick.exe")!.ExtractToFile(setupPath);
             // The hash is taken from the extracted file on disk, and the stream is closed before
             // that file is executed.
-            await using(var setup=File.OpenRead(setupPath))
+            using(var setup=File.OpenRead(setupPath))
             {
                 string digest=Convert.ToHexString(await SHA256.HashDataAsync(setup));
                 if(!digest.Equals("B4092F6E7E08AD47A579A33C013A67822124289B0F0D0F3C0A6D136A25B684E0",StringComparison.OrdinalIgnoreCase))
@@ -65,7 +65,7 @@ public static class SidekickInstaller
             var result=ExitCodes.Interpret(code);
             // Only Complete and RebootRequired proceed to the service check; every other
             // interpreted result is returned unchanged.
-            if(result.Stage is not Stage.Complete and not Stage.RebootRequired)return result;
+            if(result.Stage is not Stage.Complete and not Stage.Reboot)return result;
             using var service=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\IxsaVexRemoteAgent");
             if(service is null)return new(Stage.Deployment,"Sidekick installer exited successfully, but its agent service was not found. Inspect Sidekick setup diagnostics before retrying.",code);
             return result with{Message=managed

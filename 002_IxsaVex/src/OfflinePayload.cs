@@ -42,7 +42,7 @@ public static class OfflinePayload
         string target = Path.Combine(folder, "Office2021-" + info.Sha256[..16] + ".iso");
         if (File.Exists(target))
         {
-            await using FileStream existing = File.OpenRead(target);
+            using FileStream existing = File.OpenRead(target);
             // A copy of the right length and hash from an earlier run is reused without extracting
             // again.
             if (existing.Length == info.Length &&
@@ -52,10 +52,10 @@ public static class OfflinePayload
         string partial = target + ".partial";
         try
         {
-            await using FileStream source = File.OpenRead(executable);
+            using FileStream source = File.OpenRead(executable);
             source.Position = info.Offset;
             using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using var destination = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true);
+            using var destination = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true);
             byte[] buffer = new byte[1 << 20];
             long remaining = info.Length;
             int previous = -1;

@@ -5,4 +5,4 @@ namespace IxsaVex;
 /// <summary>
 /// Status values that installation steps move through.
 /// </summary>
-public enum Stage { Ready, Queued, Running, Complete, Current, Failed, Skipped, Attention, Reboot, Interrupted }
+public enum Stage { Ready, Queued, Running, Complete, Current, Failed, Skipped, Attention, Reboot, Interrupted, Warning, Verification, Deployment }
