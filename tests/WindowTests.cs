@@ -82,7 +82,7 @@ public class WindowTests : IDisposable
     }
 
     [Fact]
-    public void DownloadWithAnotherHashEndsInVerification()
+    public void DownloadWithAnotherHashOrNoSignerEndsInVerification()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -93,14 +93,19 @@ public class WindowTests : IDisposable
         server.Start();
         _ = Task.Run(async () =>
         {
-            var context = await server.GetContextAsync();
-            byte[] body = { 0x4D, 0x5A, 1, 2, 3 };
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            for (int served = 0; served < 2; served++)
+            {
+                var context = await server.GetContextAsync();
+                byte[] body = { 0x4D, 0x5A, 1, 2, 3 };
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
         });
-        using var form = Open(new Package("tool", "Tool", "G", "exe", Url: $"http://127.0.0.1:{port}/setup.exe", Sha256: new string('0', 64), Arguments: new[] { "/S" }, Selected: true));
+        // One item pins another hash; the other names a publisher, and the file is not signed.
+        var pinned = new Package("tool", "Tool", "G", "exe", Url: $"http://127.0.0.1:{port}/setup.exe", Sha256: new string('0', 64), Arguments: new[] { "/S" }, Selected: true);
+        using var form = Open(pinned, pinned with { Id = "signed", Sha256 = "", Publishers = new[] { "Vendor" } });
         Pump(form.InstallChecked());
-        Assert.Equal(new[] { "Verification" }, Column(form, 1));
+        Assert.Equal(new[] { "Verification", "Verification" }, Column(form, 1));
         Assert.Equal(5, new FileInfo(Path.Combine(Engine.DataRoot, "Downloads", "tool.exe")).Length);
     }
 }
