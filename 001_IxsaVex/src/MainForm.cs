@@ -30,14 +30,14 @@ public sealed class MainForm : Form
             list.Items.Add(new ListViewItem([p.Name, "", ""], group) { Checked = p.Selected, Tag = p });
             // An entry left Running or Queued belongs to a run that never finished.
             var entry = saved.FirstOrDefault(e => e.Id == p.Id) ?? new(p.Id, Stage.Ready, p.Note, null);
-            Show(list.Items[list.Items.Count - 1], entry.Stage is Stage.Running or Stage.Queued ? entry with { Stage = Stage.Interrupted } : entry);
+            Display(list.Items[list.Items.Count - 1], entry.Stage is Stage.Running or Stage.Queued ? entry with { Stage = Stage.Interrupted } : entry);
         }
         install.Enabled = !uiTest;
         install.Click += async (_, _) => await InstallChecked();
         Controls.AddRange([list, log, install]);
     }
 
-    void Show(ListViewItem item, JournalEntry entry)
+    void Display(ListViewItem item, JournalEntry entry)
     {
         journal[entry.Id] = entry;
         item.SubItems[1].Text = entry.Stage.ToString();
@@ -55,15 +55,15 @@ public sealed class MainForm : Form
         if (SidekickDeployment.HasConflict(items.Select(i => (Package)i.Tag))) { MessageBox.Show(this, "Select only one Sidekick package.", "BelnoTra"); return; }
         install.Enabled = false;
         bool reboot = false;
-        foreach (var item in items) Update(item, new Outcome(Stage.Queued, ""));
+        foreach (var item in items) Record(item, new Outcome(Stage.Queued, ""));
         foreach (var item in items)
         {
             var p = (Package)item.Tag;
-            Update(item, new Outcome(Stage.Running, ""));
+            Record(item, new Outcome(Stage.Running, ""));
             Outcome outcome;
             try { outcome = await Engine.Install(p, catalog, text => { item.SubItems[2].Text = text; Log($"{p.Name}: {text}"); }); }
             catch (Exception e) { outcome = new(Stage.Failed, e.Message); }
-            Update(item, outcome);
+            Record(item, outcome);
             Log($"{p.Name}: {outcome.Stage}. {outcome.Message}");
             reboot |= outcome.Reboot;
         }
@@ -71,9 +71,9 @@ public sealed class MainForm : Form
         if (reboot) MessageBox.Show(this, "Restart Windows to finish the installation.", "BelnoTra");
     }
 
-    void Update(ListViewItem item, Outcome outcome)
+    void Record(ListViewItem item, Outcome outcome)
     {
-        Show(item, new(((Package)item.Tag).Id, outcome.Stage, outcome.Message, outcome.ExitCode));
+        Display(item, new(((Package)item.Tag).Id, outcome.Stage, outcome.Message, outcome.ExitCode));
         Storage.Write(JournalFile, journal.Values.ToList());
     }
 
