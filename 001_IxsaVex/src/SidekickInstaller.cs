@@ -63,7 +63,7 @@ public static class SidekickInstaller
             processRunning=code==61;
             if(processRunning) return new(Stage.Deployment,"Sidekick is still running after the wait limit. Its protected staging folder and task were retained. Verify completion before retrying.",code);
             var result=ExitCodes.Interpret(code);
-            // Only Complete and RebootRequired proceed to the service check; every other
+            // Only Complete and Reboot proceed to the service check; every other
             // interpreted result is returned unchanged.
             if(result.Stage is not Stage.Complete and not Stage.Reboot)return result;
             using var service=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\IxsaVexRemoteAgent");
