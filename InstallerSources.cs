@@ -1,4 +1,4 @@
-using System.Net; using System.Net.Http; using System.Net.Http.Headers; using System.Text.RegularExpressions;
+using System.Net.Http; using System.Text.RegularExpressions;
 namespace IxsaVex;
 /// <summary>
 /// Picks the highest numeric build among scraped DGEngSetup links; long.Parse orders "20240101"

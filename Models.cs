@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using System.Text.Json.Serialization;
-using System.Text.Json;
 namespace IxsaVex;
 public record Package(string Id,string Name,string Group,string Kind,string PackageId="",string Source="winget",bool Selected=false,string Note="",string Url="",string DriveFileId="",string Sha256="",string[]? Publishers=null,string[]? Arguments=null);
 public record Catalog(int SchemaVersion,List<Package> Packages,string OfficeFolderUrl,string OfficeIsoFileId,string OfficeIsoSha256){
