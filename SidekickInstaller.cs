@@ -39,7 +39,7 @@ public static class SidekickInstaller
             using(var setup=File.OpenRead(setupPath))
             {
                 string digest=Convert.ToHexString(await SHA256.HashDataAsync(setup));
-                if(!digest.Equals("B4092F6E7E08AD47A579A33C013A67822124289B0F0D0F3C0A6D136A25B684E0",StringComparison.OrdinalIgnoreCase))
+                if(!digest.Equals(SidekickDeployment.InstallerSha256,StringComparison.OrdinalIgnoreCase))
                     return new(Stage.Verification,"Embedded Sidekick installer integrity check failed.");
             }
 
